@@ -1,0 +1,2 @@
+#fwupdt.check="1"
+#fwupdt.mode="auto"

@@ -1,0 +1,2 @@
+#setup.language="en"
+#setup.done="0"
