@@ -17,7 +17,7 @@ namespace CloudServer
             var port = args.Length > 0 ? int.Parse(args[0]) : 8085;
             Start(port, Path.Combine(AppContext.BaseDirectory, "accounts.json"));
             Console.WriteLine("Cloud stand-in on http://127.0.0.1:{0}/", port);
-            Console.ReadLine();
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
         public static HttpListener Start(int port, string accountsFile)
@@ -55,7 +55,7 @@ namespace CloudServer
                     request = JsonNode.Parse(reader.ReadToEnd());
                 var accounts = JsonNode.Parse(File.ReadAllText(accountsFile)).AsArray();
                 var body = Encoding.UTF8.GetBytes(DeviceSetup(accounts, (string)request["username"], (string)request["password"], (string)request["imei"]).ToJsonString());
-                context.Response.KeepAlive = false;
+                context.Response.KeepAlive = false; // one request a connection, so that no client reuses a closed one
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(body, 0, body.Length);
             }
