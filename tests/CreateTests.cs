@@ -9,6 +9,7 @@ namespace My3SCD
     public class CreateTests : IDisposable
     {
         private const string Code = "37518-P3N6W";
+        private static readonly string source = Path.Combine(AppContext.BaseDirectory, "Content");
         private readonly string folder = Path.Combine(Path.GetTempPath(), "card-" + Guid.NewGuid().ToString("N"));
 
         public CreateTests()
@@ -24,7 +25,7 @@ namespace My3SCD
         // Runs Create's steps as MainWindow.Run does.
         private byte[] Create(ApnInfo apn)
         {
-            var card = new MkCard(Path.Combine(AppContext.BaseDirectory, "Content"));
+            var card = new MkCard(source);
             card.Prepare(folder);
             card.credentials("bob@example.com", "bob-secret", "490154203237518", Code);
             card.Content();
@@ -67,7 +68,6 @@ namespace My3SCD
             Assert.DoesNotContain("apn.username", def);
             Assert.DoesNotContain("apn.password", def);
             Assert.DoesNotContain("{", def);
-            var source = Path.Combine(AppContext.BaseDirectory, "Content");
             Assert.Equal(File.ReadAllText(Path.Combine(source, "fwupdt.tag")), Text(Decrypt(Path.Combine(folder, "fwupdt.tag"), key)));
             Assert.Equal(File.ReadAllText(Path.Combine(source, "setup.tag")), Text(Decrypt(Path.Combine(folder, "setup.tag"), key)));
         }
