@@ -103,6 +103,7 @@ namespace My3SCD
                 Logger.Add(LogLevel.TRACE, ex.StackTrace);
                 var now = DateTime.Now.ToString().Replace(" ", "").Replace(":", "_").Replace("/", "_");
                 Logger.ToFile(string.Format("SDCC_V2_{0}.log", now));
+                HelperDialog.ErrorDialog(ex.Message);
             }
         }
 
@@ -157,14 +158,7 @@ namespace My3SCD
 
                 worker.ReportProgress(4, "Configuration...");
                 // ***************  AES KEY   ***************
-                var code = view.Code;
-                var codeBytes = ASCIIEncoding.ASCII.GetBytes(code);
-                var aesCode = new byte[32];
-                for (int i = 0; i < 32; i++)
-                    aesCode[i] = 0x00;
-
-                for (int i = 0; i < codeBytes.Length; i++)
-                    aesCode[i] = codeBytes[i];
+                var aesCode = Convert.FromBase64String(view.Aeskey);
                 // **** F I N E ****
 
                 cardwriter.Configuration(view.ApnInfo, aesCode);

@@ -87,7 +87,7 @@ namespace My3SCD
                 // LEGGO SEPARANDO CIO' CHE è A SINISTRA E DESTRA DELL'UGUALE
                 foreach (var line in File.ReadAllLines(fileName))
                 {
-                    var temp = line.Split('=');
+                    var temp = line.Split(new[] { '=' }, 2);
                     if (temp.Length == 2)
                     {
                         // RIMUOVE SPAZI E TAB VARI A INIZIO E FINE

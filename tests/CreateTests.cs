@@ -29,8 +29,9 @@ namespace My3SCD
             card.Prepare(folder);
             card.credentials("bob@example.com", "bob-secret", "490154203237518", Code);
             card.Content();
-            var key = new byte[32];
-            Encoding.ASCII.GetBytes(Code).CopyTo(key, 0);
+            var aes = System.Security.Cryptography.Aes.Create();
+            aes.GenerateKey();
+            var key = aes.Key;
             card.Configuration(apn, key);
             return key;
         }
