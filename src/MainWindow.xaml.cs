@@ -53,14 +53,14 @@ namespace My3SCD
                     view.Aeskey = aesBase64;
                 else
                 {
-                    var crypto = System.Security.Cryptography.Aes.Create();
+                    var crypto = Aes.Create();
                     crypto.GenerateKey();
                     view.Aeskey = Convert.ToBase64String(crypto.Key);
                 }
             }
             else
             {
-                var crypto = System.Security.Cryptography.Aes.Create();
+                var crypto = Aes.Create();
                 crypto.GenerateKey();
                 view.Aeskey = Convert.ToBase64String(crypto.Key);
             }
@@ -132,7 +132,7 @@ namespace My3SCD
         {
             if (HelperDialog.YesNoDialog("Are you sure to generate a new key?"))
             {
-                var aes = System.Security.Cryptography.Aes.Create();
+                var aes = Aes.Create();
                 aes.GenerateKey();
                 view.Aeskey = Convert.ToBase64String(aes.Key);
             }
